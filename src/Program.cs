@@ -173,7 +173,7 @@ namespace InstallClickOnce
                 return;
             }
 
-            if (string.IsNullOrEmpty(ProgressPipeName))
+            if (string.IsNullOrWhiteSpace(ProgressPipeName))
             {
                 Console.WriteLine("{0}% done", percentage);
                 return;
@@ -189,7 +189,7 @@ namespace InstallClickOnce
 
         private static void ReportError(string message)
         {
-            if (string.IsNullOrEmpty(ErrorPipeName))
+            if (string.IsNullOrWhiteSpace(ErrorPipeName))
             {
                 Console.WriteLine(message);
                 return;

@@ -44,11 +44,15 @@ namespace InstallClickOnce.Tests
         {
             Assert.Equal(new[] { "Usage: InstallClickOnce [MANIFEST_URL] [PIPE_PROGRESS] [PIPE_ERROR]" }, Run());
 
-            // A missing file stops the download, so no 100 follows its error.
-            var lines = Run(WriteManifests(false));
-            Assert.Equal(2, lines.Length);
-            Assert.Equal("50% done", lines[0]);
-            Assert.Contains("b.bin", lines[1]);
+            // A missing file stops the download, so no 100 follows its error. Blank pipe names
+            // fall back to the console.
+            var url = WriteManifests(false);
+            foreach (var lines in new[] { Run(url), Run(url, " ", " ") })
+            {
+                Assert.Equal(2, lines.Length);
+                Assert.Equal("50% done", lines[0]);
+                Assert.Contains("b.bin", lines[1]);
+            }
 
             // The error pipe gets one message framed as its length and UTF-16 text.
             var errors = Listen(out var errorName);
