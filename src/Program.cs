@@ -82,7 +82,7 @@ namespace InstallClickOnce
                             // The same event is reused for the download phase, so it must be
                             // cleared before the second wait or that wait would return at once.
                             Done.Reset();
-                            // This throws when the requirements are not met, and the outer catch
+                            // This throws when the requirements are not met, and the catch below
                             // reports that as an error instead of downloading.
                             installer.AssertApplicationRequirements(true);
                             installer.DownloadProgressChanged += new EventHandler<DownloadProgressChangedEventArgs>(Installer_DownloadProgressChanged);
@@ -100,6 +100,12 @@ namespace InstallClickOnce
                             ErrorPipe.Close();
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    // Reported here, while the error pipe is still open: the finally below
+                    // disposes it before the outer catch would run.
+                    ReportError(ex.Message);
                 }
                 finally
                 {

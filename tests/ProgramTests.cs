@@ -54,12 +54,15 @@ namespace InstallClickOnce.Tests
                 Assert.Contains("b.bin", lines[1]);
             }
 
-            // The error pipe gets one message framed as its length and UTF-16 text.
+            // The error pipe gets each message framed as its length and UTF-16 text: the unread
+            // manifest, then the failed requirements check.
             var errors = Listen(out var errorName);
             Run(new Uri(Path.Combine(folder, "missing.application")).AbsoluteUri, "", errorName);
             var bytes = await errors;
-            Assert.Equal(bytes.Length - 4, BitConverter.ToInt32(bytes, 0));
-            Assert.Contains("missing.application", Encoding.Unicode.GetString(bytes, 4, bytes.Length - 4));
+            var first = BitConverter.ToInt32(bytes, 0);
+            Assert.Contains("missing.application", Encoding.Unicode.GetString(bytes, 4, first));
+            Assert.Equal(bytes.Length - first - 8, BitConverter.ToInt32(bytes, first + 4));
+            Assert.Contains("requirements", Encoding.Unicode.GetString(bytes, first + 8, bytes.Length - first - 8));
         }
 
         // The deployment manifest names an application manifest in a subfolder, which lists
