@@ -68,7 +68,7 @@ namespace InstallClickOnce
                             ErrorPipe.Connect();
                         }
 
-                        installer.GetManifestCompleted += new EventHandler<GetManifestCompletedEventArgs>(Installer_GetManifestCompleted);
+                        installer.GetManifestCompleted += Installer_GetManifestCompleted;
                         using (Done = new ManualResetEvent(false))
                         {
                             // This flag makes the manifest-completed handler's ReportProgress(100)
@@ -85,8 +85,8 @@ namespace InstallClickOnce
                             // This throws when the requirements are not met, and the catch below
                             // reports that as an error instead of downloading.
                             installer.AssertApplicationRequirements(true);
-                            installer.DownloadProgressChanged += new EventHandler<DownloadProgressChangedEventArgs>(Installer_DownloadProgressChanged);
-                            installer.DownloadApplicationCompleted += new EventHandler<DownloadApplicationCompletedEventArgs>(Installer_DownloadApplicationCompleted);
+                            installer.DownloadProgressChanged += Installer_DownloadProgressChanged;
+                            installer.DownloadApplicationCompleted += Installer_DownloadApplicationCompleted;
                             installer.DownloadApplicationAsync();
                             Done.WaitOne();
                         }
